@@ -480,6 +480,9 @@ namespace g6converter {
 					while (!markerFound && index < buffer.Length);
 					if (!markerFound)
 					{
+						this.InputFile.Close();
+						this.OutputFile.Close();
+						File.Delete(this.textOutBox.Text);
 						MessageBox.Show("Conversion failed.\n.sps could not be read", "G6 Save Converter", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						return;
 					}
