@@ -2,6 +2,7 @@
 
 namespace g6converter.Tests {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using System.Linq;
     using System.Reflection;
@@ -11,7 +12,7 @@ namespace g6converter.Tests {
     using Xunit;
 
     public class G6SaveConverterTests : IDisposable {
-        private readonly string folder = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName())).FullName;
+        private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
         public G6SaveConverterTests() {
             // Mono's open dialog falls back to the desktop when its last folder is gone, and stops on a message box if that is missing too.
@@ -42,7 +43,7 @@ namespace g6converter.Tests {
                 Assert.Null(Pick(form, input, dialog => shown = Controls<ComboBox>(dialog).Single(box => box.DropDownStyle == ComboBoxStyle.DropDownList && box.GetType() == typeof(ComboBox)).Text));
                 Assert.Equal("All supported saves", shown);
                 Assert.Equal(input, Find<TextBox>(form, "textInputBox").Text);
-                Assert.Equal(this.Path("game.0"), Find<TextBox>(form, "textOutBox").Text);
+                Assert.Equal(this.InFolder("game.0"), Find<TextBox>(form, "textOutBox").Text);
             });
         }
 
@@ -78,7 +79,7 @@ namespace g6converter.Tests {
                 Pick(form, input);
                 foreach (var extension in new[] { "1", "2", "Sav", "0" }) {
                     Find<RadioButton>(form, "radio" + extension).PerformClick();
-                    Assert.Equal(this.Path("game." + extension.ToLowerInvariant()), Find<TextBox>(form, "textOutBox").Text);
+                    Assert.Equal(this.InFolder("game." + extension.ToLowerInvariant()), Find<TextBox>(form, "textOutBox").Text);
                 }
             });
         }
@@ -88,12 +89,12 @@ namespace g6converter.Tests {
             this.Save("game.sav", new byte[16]);
             Run(form => {
                 Find<RadioButton>(form, "radioSav").PerformClick();
-                Pick(form, this.Path("game.sav"));
-                Assert.Equal(this.Path("game2.sav"), Find<TextBox>(form, "textOutBox").Text);
+                Pick(form, this.InFolder("game.sav"));
+                Assert.Equal(this.InFolder("game2.sav"), Find<TextBox>(form, "textOutBox").Text);
                 Pick(form, this.Save("game.duc", new byte[16]));
                 Find<RadioButton>(form, "radio0").PerformClick();
                 Find<RadioButton>(form, "radioSav").PerformClick();
-                Assert.Equal(this.Path("game2.sav"), Find<TextBox>(form, "textOutBox").Text);
+                Assert.Equal(this.InFolder("game2.sav"), Find<TextBox>(form, "textOutBox").Text);
             });
         }
 
@@ -127,7 +128,7 @@ namespace g6converter.Tests {
             Run(form => {
                 Pick(form, input);
                 Assert.Equal("Unrecognized save format.\nNo file generated.", Click(form, "buttonOutFile"));
-                Assert.False(File.Exists(this.Path("game.0")));
+                Assert.False(File.Exists(this.InFolder("game.0")));
             });
         }
 
@@ -137,14 +138,14 @@ namespace g6converter.Tests {
             Run(form => {
                 Pick(form, input);
                 Assert.Equal("Conversion failed.\n.sps could not be read", Click(form, "buttonOutFile"));
-                Assert.False(File.Exists(this.Path("game.0")));
+                Assert.False(File.Exists(this.InFolder("game.0")));
                 this.Save("game.sps", new byte[] { 48, 1, 0, 0, 0, 0, 0, 0, 0, 5, 6 });
                 Assert.Equal(Padded(new byte[] { 5, 6 }, 131072), this.Convert(form, input));
             });
         }
 
-        private string Path(string name) {
-            return System.IO.Path.Combine(this.folder, name);
+        private string InFolder(string name) {
+            return Path.Combine(this.folder, name);
         }
 
         private byte[] Convert(Form form, string input, string message = "Conversion completed.") {
@@ -153,7 +154,7 @@ namespace g6converter.Tests {
             return File.ReadAllBytes(Find<TextBox>(form, "textOutBox").Text);
         }
 
-        private static byte[] Padded(System.Collections.Generic.IEnumerable<byte> data, int size) {
+        private static byte[] Padded(IEnumerable<byte> data, int size) {
             var padded = new byte[size];
             data.ToArray().CopyTo(padded, 0);
             return padded;
@@ -176,7 +177,7 @@ namespace g6converter.Tests {
         }
 
         private string Save(string name, byte[] data) {
-            var path = this.Path(name);
+            var path = this.InFolder(name);
             File.WriteAllBytes(path, data);
             return path;
         }
@@ -185,7 +186,7 @@ namespace g6converter.Tests {
             return (T)form.Controls.Find(name, true).Single();
         }
 
-        private static System.Collections.Generic.IEnumerable<T> Controls<T>(Control parent) where T : Control {
+        private static IEnumerable<T> Controls<T>(Control parent) where T : Control {
             foreach (Control control in parent.Controls) {
                 if (control is T found) {
                     yield return found;
