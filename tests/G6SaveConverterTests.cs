@@ -40,7 +40,7 @@ namespace g6converter.Tests {
             var input = this.Save("game.sav", new byte[16]);
             Run(form => {
                 string shown = null;
-                Assert.Null(Pick(form, input, dialog => shown = Controls<ComboBox>(dialog).Single(box => box.DropDownStyle == ComboBoxStyle.DropDownList && box.GetType() == typeof(ComboBox)).Text));
+                Assert.Null(Pick(form, input, dialog => shown = dialog.Controls.OfType<ComboBox>().Single(box => box.DropDownStyle == ComboBoxStyle.DropDownList && box.GetType() == typeof(ComboBox)).Text));
                 Assert.Equal("All supported saves", shown);
                 Assert.Equal(input, Find<TextBox>(form, "textInputBox").Text);
                 Assert.Equal(this.InFolder("game.0"), Find<TextBox>(form, "textOutBox").Text);
@@ -166,13 +166,13 @@ namespace g6converter.Tests {
             return (Find<TextBox>(form, "textInputType").Text, nds.Checked, nds.Enabled, Find<RadioButton>(form, "radioGBAMode").Enabled);
         }
 
-        // Picks the input save through the Browse... dialog, after showing the dialog to look;
+        // Picks the input save through the Browse... dialog, handing the dialog to look first;
         // returns the text of the message box that follows, if any.
         private static string Pick(Form form, string input, Action<Form> look = null) {
             return Click(form, "buttonInBrowse", dialog => {
                 look?.Invoke(dialog);
-                Controls<ComboBox>(dialog).Single(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = input;
-                Controls<Button>(dialog).Single(button => button.Text == "Open").PerformClick();
+                dialog.Controls.OfType<ComboBox>().Single(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = input;
+                dialog.Controls.OfType<Button>().Single(button => button.Text == "Open").PerformClick();
             });
         }
 
@@ -184,14 +184,6 @@ namespace g6converter.Tests {
 
         private static T Find<T>(Form form, string name) where T : Control {
             return (T)form.Controls.Find(name, true).Single();
-        }
-
-        private static IEnumerable<T> Controls<T>(Control parent) where T : Control {
-            foreach (Control control in parent.Controls) {
-                if (control is T found) {
-                    yield return found;
-                }
-            }
         }
 
         // Clicks a button of the form; a dialog it opens is handed to the given action, a message box
