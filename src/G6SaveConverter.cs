@@ -48,7 +48,7 @@ namespace g6converter {
 
 		private System.Windows.Forms.TextBox textBox1;
 
-		private int fileSize = 262144;
+		private int fileSize = ndsSaveSize;
 
 		private const int ndsSaveSize = 262144;
 
@@ -281,12 +281,12 @@ namespace g6converter {
 
 		private void radioNDSMode_CheckedChanged(object sender, EventArgs e)
 		{
-			this.fileSize = 262144;
+			this.fileSize = ndsSaveSize;
 		}
 
 		private void radioGBAMode_CheckedChanged(object sender, EventArgs e)
 		{
-			this.fileSize = 131072;
+			this.fileSize = gbaSaveSize;
 		}
 
 		private void textInputBox_TextChanged(object sender, EventArgs e)
