@@ -294,28 +294,27 @@ namespace g6converter {
 			this.FileExt = this.textInputBox.Text.Substring(this.textInputBox.Text.Length - 3, 3).ToLowerInvariant();
 			this.radioGBAMode.Enabled = true;
 			this.radioNDSMode.Enabled = true;
-			string fileExt = this.FileExt;
-			if (fileExt != null)
+			if (this.FileExt != null)
 			{
-				if (!(fileExt == "dat"))
+				if (this.FileExt != "dat")
 				{
-					if (fileExt == "sps")
+					if (this.FileExt == "sps")
 					{
 						this.textInputType.Text = "Gameshark GBA snapshot";
 						this.radioGBAMode.Checked = true;
 						this.radioNDSMode.Enabled = false;
 						return;
 					}
-					if (!(fileExt == "dss") && !(fileExt == "duc"))
+					if (this.FileExt != "dss" && this.FileExt != "duc")
 					{
-						if (fileExt == "dst")
+						if (this.FileExt == "dst")
 						{
 							this.textInputType.Text = "Action Replay Max DS save file (currently broken)";
 							this.radioNDSMode.Checked = true;
 							this.radioGBAMode.Enabled = false;
 							return;
 						}
-						if (fileExt == "sav")
+						if (this.FileExt == "sav")
 						{
 							this.textInputType.Text = "Standard flash cart/VBA save file";
 							return;
@@ -358,8 +357,7 @@ namespace g6converter {
 
 		private void buttonInBrowse_Click(object sender, EventArgs e)
 		{
-			DialogResult dialogResult = this.openInputFile.ShowDialog();
-			if (dialogResult == DialogResult.OK)
+			if (this.openInputFile.ShowDialog() == DialogResult.OK)
 			{
 				try
 				{
@@ -439,7 +437,7 @@ namespace g6converter {
 		{
 			this.InputFile = File.OpenRead(this.textInputBox.Text);
 			this.OutputFile = File.Create(this.textOutBox.Text);
-			this.OutputFile.SetLength((long)this.fileSize);
+			this.OutputFile.SetLength(this.fileSize);
 			byte[] buffer = new byte[this.InputFile.Length];
 			this.InputFile.Read(buffer, 0, (int)this.InputFile.Length);
 			switch (this.FileExt)
