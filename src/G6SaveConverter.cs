@@ -46,7 +46,7 @@ namespace g6converter {
 
 		private System.Windows.Forms.Label labelInputType;
 
-		private System.Windows.Forms.TextBox textBox1;
+		private System.Windows.Forms.TextBox textCredits;
 
 		private int fileSize = ndsSaveSize;
 
@@ -105,7 +105,7 @@ namespace g6converter {
 			this.radioSav = new RadioButton();
 			this.textInputType = new TextBox();
 			this.labelInputType = new Label();
-			this.textBox1 = new TextBox();
+			this.textCredits = new TextBox();
 			this.openInputFile = new OpenFileDialog();
 			this.groupSaveType.SuspendLayout();
 			this.groupOutput.SuspendLayout();
@@ -233,23 +233,23 @@ namespace g6converter {
 			this.labelInputType.Size = new Size(62, 13);
 			this.labelInputType.TabIndex = 11;
 			this.labelInputType.Text = "Save Type:";
-			this.textBox1.BackColor = System.Drawing.SystemColors.InactiveCaptionText;
-			this.textBox1.BorderStyle = BorderStyle.None;
-			this.textBox1.Cursor = Cursors.Default;
-			this.textBox1.Location = new Point(211, 131);
-			this.textBox1.Multiline = true;
-			this.textBox1.Name = "textBox1";
-			this.textBox1.Size = new Size(243, 27);
-			this.textBox1.TabIndex = 12;
-			this.textBox1.Text = "G6 Save Converter\r\nby obrinia";
-			this.textBox1.TextAlign = HorizontalAlignment.Right;
+			this.textCredits.BackColor = System.Drawing.SystemColors.InactiveCaptionText;
+			this.textCredits.BorderStyle = BorderStyle.None;
+			this.textCredits.Cursor = Cursors.Default;
+			this.textCredits.Location = new Point(211, 131);
+			this.textCredits.Multiline = true;
+			this.textCredits.Name = "textCredits";
+			this.textCredits.Size = new Size(243, 27);
+			this.textCredits.TabIndex = 12;
+			this.textCredits.Text = "G6 Save Converter\r\nby obrinia";
+			this.textCredits.TextAlign = HorizontalAlignment.Right;
 			this.openInputFile.FileName = "Select save file";
 			this.openInputFile.Filter = componentResourceManager.GetString("openInputFile.Filter");
 			this.openInputFile.FilterIndex = 5;
 			base.AutoScaleDimensions = new SizeF(6f, 13f);
 			base.AutoScaleMode = AutoScaleMode.Font;
 			base.ClientSize = new Size(466, 170);
-			base.Controls.Add(this.textBox1);
+			base.Controls.Add(this.textCredits);
 			base.Controls.Add(this.labelInputType);
 			base.Controls.Add(this.textInputType);
 			base.Controls.Add(this.groupOutput);
